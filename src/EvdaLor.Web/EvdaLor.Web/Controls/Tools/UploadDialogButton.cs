@@ -295,7 +295,6 @@ namespace EvdaLor.Web.UI.Controls
 			set 
 			{
 				m_ReturnFunction = value.Replace("()",""); 
-				RegisterSession();
 				this.onClick = "var host = window.open('UploadDialog.aspx?Id=" +
 					m_ReturnFunction + "&selectedfile=" + m_PreselectedFile + 
 					"', 'browse', 'width=700,height=400,status=yes,resizable=yes'); host.focus();";
