@@ -14,5 +14,10 @@ namespace EvdaLor.Web.Tests
 		{
 			return Client.GetStringAsync(url).Result;
 		}
+
+		public static string Post(string url, HttpContent content)
+		{
+			return Client.PostAsync(url, content).Result.Content.ReadAsStringAsync().Result;
+		}
 	}
 }

@@ -23,6 +23,10 @@
 				DemoMode="true" ShowUploadFirst="true" ReturnFunction="ShowDocument" />
 			<span id="Chosen"></span>
 		</p>
+		<p>Attachment:
+			<asp:TextBox ID="Attachment" runat="server" />
+			<evd:UploadDialogButton ID="AttachmentButton" runat="server" ControlToFill="Attachment" DataStore="Config" />
+		</p>
 	</form>
 </body>
 </html>

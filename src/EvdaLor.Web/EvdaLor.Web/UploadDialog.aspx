@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="EvdaLor.Web.UI.UploadDialog" EnableViewState="false" %>
