@@ -76,8 +76,11 @@ namespace EvdaLor.Web.UI
 				return "The file is larger than " + Setting("MaxBytes") + " bytes.";
 			}
 			foreach (string bound in new string[] { "MinWidth", "MaxWidth", "MinHeight", "MaxHeight" }){
-				if (Number(bound) != -1 && !IsImageWithinBounds(file.InputStream)){
-					return "The image must be " + Setting("MinWidth") + ".." + Setting("MaxWidth") + " wide and " + Setting("MinHeight") + ".." + Setting("MaxHeight") + " high (-1: any).";
+				if (Number(bound) != -1){
+					if (!IsImageWithinBounds(file.InputStream)){
+						return "The image must be " + Setting("MinWidth") + ".." + Setting("MaxWidth") + " wide and " + Setting("MinHeight") + ".." + Setting("MaxHeight") + " high (-1: any).";
+					}
+					break;
 				}
 			}
 			file.SaveAs(Path.Combine(m_Folder, name));
