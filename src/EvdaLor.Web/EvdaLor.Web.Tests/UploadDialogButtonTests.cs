@@ -29,7 +29,9 @@ namespace EvdaLor.Web.Tests
 		[Fact]
 		public void JavascriptLinkOpensTheDialogFromTheCallersTrigger()
 		{
-			Assert.Contains("<input type=\"button\" value=\"Browse pictures\" onclick=\"" + m_OpenPicture + "\" />", Site.Get("Default.aspx"));
+			string page = Site.Get("Default.aspx");
+			Assert.Contains("<input type=\"button\" value=\"Browse pictures\" onclick=\"" + m_OpenPicture + "\" />", page);
+			Assert.Contains("href=\"UploadDialog.aspx?Id=Picture\" target=\"browse\">Pictures</a>", page);
 		}
 	}
 }

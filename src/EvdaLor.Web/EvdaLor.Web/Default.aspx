@@ -6,6 +6,9 @@
 	<script type="text/javascript">
 	function ShowDocument(path){ document.getElementById('Chosen').innerHTML = path; }
 	</script>
+	<script runat="server">
+	void Page_Load(object sender, EventArgs e){ PictureLink.NavigateUrl = PictureButton.Link; }
+	</script>
 </head>
 <body>
 	<form id="Form" runat="server">
@@ -15,6 +18,7 @@
 				AllowDelete="true" AllowEdit="true" AllowCreateDirectory="true"
 				MaxBytes="200000" MaxWidth="800" MaxHeight="600" />
 			<input type="button" value="Browse pictures" onclick="<%= PictureButton.JavascriptLink %>" />
+			<asp:HyperLink ID="PictureLink" runat="server" Target="browse" Text="Pictures" />
 		</p>
 		<p>Document:
 			<evd:UploadDialogButton ID="DocumentLink" runat="server" ControlToFill=""

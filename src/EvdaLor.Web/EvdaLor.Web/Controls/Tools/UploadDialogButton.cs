@@ -335,6 +335,7 @@ namespace EvdaLor.Web.UI.Controls
 		public string JavascriptLink
 		{
 			get{ 
+				if ((String.Empty).Equals(link)) this.OnPreRender(EventArgs.Empty);
 				RegisterSession();
 				return onClick;
 			}
@@ -346,6 +347,7 @@ namespace EvdaLor.Web.UI.Controls
 		public string Link
 		{
 			get { 
+				if ((String.Empty).Equals(link)) this.OnPreRender(EventArgs.Empty);
 				RegisterSession();
 				return link; 
 			}
