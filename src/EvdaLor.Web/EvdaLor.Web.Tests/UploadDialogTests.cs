@@ -99,6 +99,11 @@ namespace EvdaLor.Web.Tests
 			Assert.Contains("title=\"images/" + renamed + "\"", page);
 			Assert.Contains("Only jpg,gif,png files are allowed.", Post("Picture", "Rename", renamed, NewName(".txt")));
 			Assert.Contains("Rename failed.", Post("Picture", "Rename", name, NewName(".png")));
+			string hidden = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../EvdaLor.Web/images/", NewName(".txt"));
+			File.WriteAllText(hidden, "");
+			Assert.Contains("Only jpg,gif,png files are allowed.", Post("Picture", "Rename", Path.GetFileName(hidden), NewName(".png")));
+			Assert.Contains("Delete is not allowed here.", Post("Picture", "Delete", Path.GetFileName(hidden), null));
+			Assert.True(File.Exists(hidden));
 			Post("Picture", "Delete", renamed, null);
 			Assert.DoesNotContain(renamed, Open("Picture"));
 			Post("Picture", "Create folder", null, folder);

@@ -52,7 +52,7 @@ namespace EvdaLor.Web.UI
 					m_Message = "Demo mode: nothing is changed.";
 				}else if (action == "Upload" && IsOn("AllowUpload")){
 					m_Message = Upload(Request.Files["upload"]);
-				}else if (action == "Delete" && IsOn("AllowDelete")){
+				}else if (action == "Delete" && IsOn("AllowDelete") && IsFileType(name)){
 					File.Delete(Path.Combine(m_Folder, name));
 				}else if (action == "Rename" && IsOn("AllowEdit")){
 					m_Message = Rename(name, Path.GetFileName(Request.Form["name"]));
@@ -105,7 +105,7 @@ namespace EvdaLor.Web.UI
 
 		string Rename(string name, string newName)
 		{
-			if (!IsFileType(newName)){
+			if (!IsFileType(name) || !IsFileType(newName)){
 				return "Only " + Setting("FileTypes") + " files are allowed.";
 			}
 			File.Move(Path.Combine(m_Folder, name), Path.Combine(m_Folder, newName));
