@@ -489,7 +489,7 @@ namespace EvdaLor.Web.UI.Controls
 
         private string GetResourceStringFromResourceManager(string key)
         {
-            if ((m_ResourceManager == null) && (m_ResourceManager == null))
+            if (m_ResourceManager == null)
             {
                 m_ResourceManager = new ResourceManager("System.Web", typeof(HttpRuntime).Module.Assembly);
             }
